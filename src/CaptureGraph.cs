@@ -35,9 +35,9 @@ namespace dramevan
 
         protected event AudioCapture.Media.MediaSource.tFnOnFrame m_eOnFrame;
 
-        protected event dramevanWorkerManager.Media.MediaSource.tFnOnFrame m_eOnFrameHandler;
+        protected event AudioCapture.Media.MediaSource.tFnOnFrame m_eOnFrameHandler;
 
-        protected event dramevanWorkerManager.Media.MediaSource.tFnOnStatus m_eOnStatus;
+        protected event AudioCapture.Media.MediaSource.tFnOnStatus m_eOnStatus;
 
         protected event EventHandler m_eDisposed;
         #endregion
@@ -718,7 +718,7 @@ namespace dramevan
 
         public int GetOnFrameSubscriberCount()
         {
-            dramevanWorkerManager.Media.MediaSource.tFnOnFrame onFrameHandler = null;
+            AudioCapture.Media.MediaSource.tFnOnFrame onFrameHandler = null;
             lock (thisLock)
             {
                 onFrameHandler = m_eOnFrameHandler;

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace dramevan
+{
+    public class CaptureGraphTests
+    {
+        //------------
+        internal static IGraph Create( String sampleRate, out bool fCreated )
+        {
+            Camera camera = new Camera();
+            camera.setProperty( "SampleRate", sampleRate );
+            camera.setProperty( "Channels", "1" );
+            bool fResult = false;
+            ManualResetEvent created = new ManualResetEvent( false );
+            IGraph graph = new CaptureGraph( camera, ( g, fSuccess ) => { fResult = fSuccess; created.Set(); } );
+            Assert.True( created.WaitOne( 10000 ) );
+            fCreated = fResult;
+            return graph;
+        }
+
+        //------------
+        internal static void Synchronize( IGraph graph )
+        {
+            ManualResetEvent done = new ManualResetEvent( false );
+            graph.Synchronize( () => done.Set() );
+            Assert.True( done.WaitOne( 10000 ) );
+        }
+
+        //------------
+        [Fact]
+        public void CreationReportsStatusAndFormat()
+        {
+            IGraph graph = Create( "8000", out bool fCreated );
+            string message;
+            graph.getStatusMessage( out message );
+
+            Assert.True( fCreated );
+            Assert.False( graph.getError() );
+            Assert.Contains( "8000", message );
+            Assert.Equal( new Guid( "73647561-0000-0010-8000-00AA00389B71" ), graph.PrimaryType() );
+            Assert.Equal( new Guid( "00000001-0000-0010-8000-00AA00389B71" ), graph.SecondaryType() );
+            byte[] format = graph.PrivateData();
+            Assert.Equal( 1, BitConverter.ToInt16( format, 2 ) );
+            Assert.Equal( 8000, BitConverter.ToInt32( format, 4 ) );
+            graph.Dispose();
+        }
+
+        //------------
+        [Fact]
+        public void BadSampleRateFailsCreationWithErrorStatus()
+        {
+            IGraph graph = Create( "abc", out bool fCreated );
+            string message;
+            graph.getStatusMessage( out message );
+
+            Assert.False( fCreated );
+            Assert.True( graph.getError() );
+            Assert.Contains( "SampleRate 'abc'", message );
+            graph.Dispose();
+        }
+
+        //------------
+        [Fact]
+        public void RecordsDramevanPathAsWavInMissingFolder()
+        {
+            string folder = Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString(), "missing" );
+            IGraph graph = Create( "8000", out bool fCreated );
+
+            graph.setRecording( true, Guid.NewGuid(), Path.Combine( folder, "x.dramevan" ), null );
+            Synchronize( graph );
+            int frames = graph.GetFrameCount();
+            Assert.True( SpinWait.SpinUntil( () => frames + 2 <= graph.GetFrameCount(), 10000 ) );
+            graph.setRecording( false, Guid.Empty, null, null );
+            Synchronize( graph );
+
+            byte[] wav = File.ReadAllBytes( Path.Combine( folder, "x.wav" ) );
+            int dataSize = BitConverter.ToInt32( wav, 40 );
+            Assert.Equal( wav.Length - 8, BitConverter.ToInt32( wav, 4 ) );
+            Assert.Equal( wav.Length - 44, dataSize );
+            Assert.Equal( 8000, BitConverter.ToInt32( wav, 24 ) );
+            // whole buffers of 20 ms: 160 mono 16-bit samples each
+            Assert.Equal( 0, dataSize % 320 );
+            Assert.True( 2 * 320 <= dataSize );
+            graph.Dispose();
+        }
+    }
+}
