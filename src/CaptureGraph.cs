@@ -35,8 +35,6 @@ namespace dramevan
 
         protected event AudioCapture.Media.MediaSource.tFnOnFrame m_eOnFrame;
 
-        protected event AudioCapture.Media.MediaSource.tFnOnFrame m_eOnFrameHandler;
-
         protected event AudioCapture.Media.MediaSource.tFnOnStatus m_eOnStatus;
 
         protected event EventHandler m_eDisposed;
@@ -176,7 +174,7 @@ namespace dramevan
             pInfo.UseShellExecute = false;
             pInfo.RedirectStandardError = true;
             pInfo.WorkingDirectory = System.AppDomain.CurrentDomain.BaseDirectory + "bin";
-            pInfo.FileName = pInfo.WorkingDirectory + @"\ffmpeg.exe";
+            pInfo.FileName = System.IO.Path.Combine( pInfo.WorkingDirectory, "ffmpeg.exe" );
             System.Globalization.CultureInfo customCulture
                 = new System.Globalization.CultureInfo("en-US");
 
@@ -631,11 +629,12 @@ namespace dramevan
         //------------
         public void AttachEventHandlers( AudioCapture.Media.MediaSource.tFnOnFrame fnOnFrame, AudioCapture.Media.MediaSource.tFnOnStatus fnOnstatus, EventHandler fnDisposed )
         {
-            // Only the first frame handler is ever added; later calls and the status and disposed
-            // handlers are ignored.
+            // Only the first call adds its handlers; later calls are ignored.
             if (!m_isFrameHandlerAttached)
             {
                 m_eOnFrame += fnOnFrame;
+                m_eOnStatus += fnOnstatus;
+                m_eDisposed += fnDisposed;
                 m_isFrameHandlerAttached = true;
             }
         }
@@ -644,7 +643,7 @@ namespace dramevan
         public void DetachEventHandlers( AudioCapture.Media.MediaSource.tFnOnFrame fnOnFrame, AudioCapture.Media.MediaSource.tFnOnStatus fnOnstatus )
         {
             // Detaching is queued so that it happens in order after the work already pending.
-            GraphTask detatchTask = new GraphTask(() => { m_eOnFrame -= fnOnFrame; NextTask(); } );
+            GraphTask detatchTask = new GraphTask(() => { m_eOnFrame -= fnOnFrame; m_eOnStatus -= fnOnstatus; NextTask(); } );
             EnqueueTask(detatchTask);
         }
 
@@ -721,7 +720,7 @@ namespace dramevan
             AudioCapture.Media.MediaSource.tFnOnFrame onFrameHandler = null;
             lock (thisLock)
             {
-                onFrameHandler = m_eOnFrameHandler;
+                onFrameHandler = m_eOnFrame;
             }
 
             if (null == onFrameHandler)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -85,6 +86,65 @@ namespace dramevan
             Assert.Equal( 0, dataSize % 320 );
             Assert.True( 2 * 320 <= dataSize );
             graph.Dispose();
+        }
+        //------------
+        [Fact]
+        public void FrameHandlerIsCountedUntilDetached()
+        {
+            IGraph graph = Create( "8000", out bool fCreated );
+            int frames = 0;
+            AudioCapture.Media.MediaSource.tFnOnFrame onFrame = ( payload ) => Interlocked.Increment( ref frames );
+
+            graph.AttachEventHandlers( onFrame, null, null );
+            Assert.Equal( 1, graph.GetOnFrameSubscriberCount() );
+            Assert.True( SpinWait.SpinUntil( () => 2 <= Volatile.Read( ref frames ), 10000 ) );
+            Assert.True( Volatile.Read( ref frames ) <= graph.GetFrameCount() );
+
+            graph.DetachEventHandlers( onFrame, null );
+            Synchronize( graph );
+            Assert.Equal( 0, graph.GetOnFrameSubscriberCount() );
+            graph.Dispose();
+        }
+
+        //------------
+        [Fact]
+        public void StatusAndDisposedHandlersAreHeard()
+        {
+            string path = Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString(), "s.wav" );
+            IGraph graph = Create( "8000", out bool fCreated );
+            List<string> messages = new List<string>();
+            ManualResetEvent disposed = new ManualResetEvent( false );
+
+            graph.AttachEventHandlers( ( payload ) => { }, ( error, code, message ) => { lock (messages) messages.Add( message ); }, ( sender, e ) => disposed.Set() );
+            graph.setRecording( true, Guid.NewGuid(), path, null );
+            Synchronize( graph );
+            graph.Dispose();
+
+            Assert.True( disposed.WaitOne( 10000 ) );
+            lock (messages)
+                Assert.Contains( "Recording " + path, messages );
+        }
+
+        //------------
+        [Fact]
+        public void ShutdownConvertsRecordingsToMp3()
+        {
+            string folder = Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString() );
+            IGraph graph = Create( "8000", out bool fCreated );
+            graph.setRecording( true, Guid.NewGuid(), Path.Combine( folder, "x.dramevan" ), null );
+            Synchronize( graph );
+
+            ManualResetEvent closed = new ManualResetEvent( false );
+            graph.Shutdown( () => closed.Set() );
+            Assert.True( closed.WaitOne( 60000 ) );
+            Assert.True( File.Exists( Path.Combine( folder, "x.wav" ) ) );
+            Assert.True( 0 < new FileInfo( Path.Combine( folder, "x.mp3" ) ).Length );
+
+            string recorded = "";
+            bool fRecorded = true;
+            graph.setRecording( true, Guid.NewGuid(), Path.Combine( folder, "y.wav" ), ( p, fSuccess ) => { recorded = p; fRecorded = fSuccess; } );
+            Assert.Null( recorded );
+            Assert.False( fRecorded );
         }
     }
 }
