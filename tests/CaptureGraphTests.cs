@@ -31,6 +31,16 @@ namespace dramevan
         }
 
         //------------
+        internal static void Record( IGraph graph, string path )
+        {
+            // Three buffers after the start, its answer has run and a buffer has been recorded:
+            // setRecording( true ) drops pending work, so Synchronize can't wait for it.
+            graph.setRecording( true, Guid.NewGuid(), path, null );
+            int frames = graph.GetFrameCount();
+            Assert.True( SpinWait.SpinUntil( () => frames + 3 <= graph.GetFrameCount(), 10000 ) );
+        }
+
+        //------------
         [Fact]
         public void CreationReportsStatusAndFormat()
         {
@@ -70,10 +80,7 @@ namespace dramevan
             string folder = Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString(), "missing" );
             IGraph graph = Create( "8000", out bool fCreated );
 
-            graph.setRecording( true, Guid.NewGuid(), Path.Combine( folder, "x.dramevan" ), null );
-            Synchronize( graph );
-            int frames = graph.GetFrameCount();
-            Assert.True( SpinWait.SpinUntil( () => frames + 2 <= graph.GetFrameCount(), 10000 ) );
+            Record( graph, Path.Combine( folder, "x.dramevan" ) );
             graph.setRecording( false, Guid.Empty, null, null );
             Synchronize( graph );
 
@@ -84,7 +91,7 @@ namespace dramevan
             Assert.Equal( 8000, BitConverter.ToInt32( wav, 24 ) );
             // whole buffers of 20 ms: 160 mono 16-bit samples each
             Assert.Equal( 0, dataSize % 320 );
-            Assert.True( 2 * 320 <= dataSize );
+            Assert.True( 320 <= dataSize );
             graph.Dispose();
         }
         //------------
@@ -116,8 +123,7 @@ namespace dramevan
             ManualResetEvent disposed = new ManualResetEvent( false );
 
             graph.AttachEventHandlers( ( payload ) => { }, ( error, code, message ) => { lock (messages) messages.Add( message ); }, ( sender, e ) => disposed.Set() );
-            graph.setRecording( true, Guid.NewGuid(), path, null );
-            Synchronize( graph );
+            Record( graph, path );
             graph.Dispose();
 
             Assert.True( disposed.WaitOne( 10000 ) );
@@ -131,8 +137,7 @@ namespace dramevan
         {
             string folder = Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString() );
             IGraph graph = Create( "8000", out bool fCreated );
-            graph.setRecording( true, Guid.NewGuid(), Path.Combine( folder, "x.dramevan" ), null );
-            Synchronize( graph );
+            Record( graph, Path.Combine( folder, "x.dramevan" ) );
 
             ManualResetEvent closed = new ManualResetEvent( false );
             graph.Shutdown( () => closed.Set() );
