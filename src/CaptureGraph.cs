@@ -467,10 +467,6 @@ namespace dramevan
             // Both start with null, so the null checks below always create a new task.
             GraphTask startTask = null, stopTask = null;
             if (start) {
-                // Starting a recording drops any pending work first; the check reads executingTask
-                // without the queue lock.
-                if (executingTask)
-                    AbortTasks();
                 if (null == startTask)
                     startTask = new GraphTask( () => _StartRecording( pathAndFile, cbComplete ) );
 
@@ -512,6 +508,8 @@ namespace dramevan
                 {
                     TraceException( e );
                 }
+                if (null != cbComplete)
+                    cbComplete( recordingPath, fSucceeded );
 
                 // On failure the graph disposes itself, which drops queued tasks and closes the
                 // source.
@@ -543,6 +541,8 @@ namespace dramevan
             // When the begin call fails no callback will follow, so the queue is advanced here.
             if (!fSucceeded)
             {
+                if (null != cbComplete)
+                    cbComplete( recordingPath, false );
                 NextTask();
             }
         }
@@ -550,6 +550,7 @@ namespace dramevan
         //------------
         private void _StopRecording(FnRecording cbComplete)
         {
+            String recordingPath = m_recordingPaths.LastOrDefault();
             m_fnStopRecordingComplete = ( result ) =>
             {
                 bool fSucceeded = false;
@@ -561,6 +562,8 @@ namespace dramevan
                 {
                     TraceException( e );
                 }
+                if (null != cbComplete)
+                    cbComplete( recordingPath, fSucceeded );
 
                 if (fSucceeded)
                     NextTask();
@@ -587,9 +590,11 @@ namespace dramevan
                 TraceException( e );
             }
 
-            // As with start, a failed begin advances the queue itself.
+            // As with start, a failed begin answers and advances the queue itself.
             if (!fSucceeded)
             {
+                if (null != cbComplete)
+                    cbComplete( recordingPath, false );
                 NextTask();
             }
         }

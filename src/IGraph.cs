@@ -10,7 +10,8 @@ namespace dramevan
     public delegate void FnComplete();
 
     /// <summary>
-    /// Called with null, false when the graph has no source to record.
+    /// Called with the recording's path once a start or stop has succeeded or failed; with null,
+    /// false when the graph has no source to record.
     /// </summary>
     public delegate void FnRecording( string path, bool fSuccess );
 

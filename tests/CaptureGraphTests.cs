@@ -33,8 +33,7 @@ namespace dramevan
         //------------
         internal static void Record( IGraph graph, string path )
         {
-            // Three buffers after the start, its answer has run and a buffer has been recorded:
-            // setRecording( true ) drops pending work, so Synchronize can't wait for it.
+            // Three buffers after the start, its answer has run and a buffer has been recorded.
             graph.setRecording( true, Guid.NewGuid(), path, null );
             int frames = graph.GetFrameCount();
             Assert.True( SpinWait.SpinUntil( () => frames + 3 <= graph.GetFrameCount(), 10000 ) );
@@ -80,9 +79,18 @@ namespace dramevan
             string folder = Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString(), "missing" );
             IGraph graph = Create( "8000", out bool fCreated );
 
+            List<string> answers = new List<string>();
+            FnRecording onRecording = ( p, fSuccess ) => answers.Add( Path.GetFileName( p ) + " " + fSuccess );
+
             Record( graph, Path.Combine( folder, "x.dramevan" ) );
-            graph.setRecording( false, Guid.Empty, null, null );
+            // the next start waits for the stop before it
+            graph.setRecording( false, Guid.Empty, null, onRecording );
+            graph.setRecording( true, Guid.NewGuid(), Path.Combine( folder, "y.wav" ), onRecording );
+            graph.setRecording( false, Guid.Empty, null, onRecording );
             Synchronize( graph );
+
+            Assert.Equal( new string[] { "x.wav True", "y.wav True", "y.wav True" }, answers );
+            Assert.True( File.Exists( Path.Combine( folder, "y.wav" ) ) );
 
             byte[] wav = File.ReadAllBytes( Path.Combine( folder, "x.wav" ) );
             int dataSize = BitConverter.ToInt32( wav, 40 );
