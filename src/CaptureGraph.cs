@@ -556,7 +556,7 @@ namespace dramevan
                 bool fSucceeded = false;
                 try
                 {
-                    fSucceeded = m_source.StopRecordingEnd( m_fnCallback );
+                    fSucceeded = m_source.StopRecordingEnd( result );
                 }
                 catch( Exception e )
                 {

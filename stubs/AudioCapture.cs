@@ -278,12 +278,9 @@ namespace AudioCapture.Media
         }
 
         //------------
-        public bool StopRecordingEnd( Core.FnOnCompleteCallback fnCallback )
+        public bool StopRecordingEnd( Core.Base result )
         {
-            lock (m_lock)
-            {
-                return null == m_wav;
-            }
+            return result.m_fSucceeded;
         }
 
         //------------
