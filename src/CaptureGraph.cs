@@ -146,6 +146,11 @@ namespace dramevan
                 executingTask = true;
                 m_message = "Initializing worker process";
             }
+            else
+            {
+                m_message = "Failed to initialize";
+                OnCreationComplete( false );
+            }
         }
 
         //------------
@@ -232,10 +237,12 @@ namespace dramevan
                     return;
 
                 // On failure queued work is dropped and the graph disposed before listeners hear
-                // false.
+                // false; they are taken first, as disposal clears them.
+                FnCreationComplete f = m_eCreationComplete;
                 AbortTasks();
                 Dispose();
-                OnCreationComplete( m_fCreateCompleteResult );
+                if (null != f)
+                    f( this, m_fCreateCompleteResult );
             }   
         }
 

@@ -40,13 +40,15 @@ namespace dramevan
             bool fCreated = false;
             ManualResetEvent created = new ManualResetEvent( false );
             IGraph graph = new CaptureGraph( camera, ( g, fSuccess ) => { fCreated = fSuccess; created.Set(); } );
-            created.WaitOne();
 
             int frames = 0;
             ManualResetEvent disposed = new ManualResetEvent( false );
             AudioCapture.Media.MediaSource.tFnOnFrame onFrame = ( payload ) => Interlocked.Increment( ref frames );
             AudioCapture.Media.MediaSource.tFnOnStatus onStatus = ( error, code, message ) => Console.WriteLine( "status: {0}{1}", error ? "error: " : "", message );
             graph.AttachEventHandlers( onFrame, onStatus, ( sender, e ) => { Console.WriteLine( "disposed" ); disposed.Set(); } );
+            // Waited for after the handlers are on, since a graph whose creation fails may already
+            // have disposed itself.
+            created.WaitOne();
 
             string status;
             graph.getStatusMessage( out status );
