@@ -15,6 +15,7 @@ namespace dramevan
         #region Protected members
         protected Camera m_camera;
         private Object thisLock = new Object();
+        private Object m_statusLock = new Object();
 
         protected AudioCapture.Media.MediaSource m_source;
         protected delegate void GraphTask();
@@ -192,7 +193,7 @@ namespace dramevan
 
                 try
                 {
-                    Process ffmpegProcess = Process.Start(pInfo);
+                    using Process ffmpegProcess = Process.Start(pInfo);
 
                     // Standard error is read to the end before WaitForExit, since waiting first
                     // can stall once the redirected pipe buffer fills.
@@ -433,6 +434,7 @@ namespace dramevan
 
                 if ( fSucceeded )
                     closeCompleteEvent.WaitOne();
+                closeCompleteEvent.Dispose();
 
                 GC.SuppressFinalize( this );
                 OnDisposed();
@@ -452,7 +454,7 @@ namespace dramevan
         public Boolean getError()
         {
             Boolean error = false;
-            lock (m_message)
+            lock (m_statusLock)
             {
                 error = m_error;
             }
@@ -462,7 +464,7 @@ namespace dramevan
         //------------
         public void getStatusMessage( out string message )
         {
-            lock (m_message)
+            lock (m_statusLock)
             {
                 message = m_message;
             }
@@ -641,7 +643,7 @@ namespace dramevan
         //------------
         public void AttachEventHandlers( AudioCapture.Media.MediaSource.tFnOnFrame fnOnFrame, AudioCapture.Media.MediaSource.tFnOnStatus fnOnstatus, EventHandler fnDisposed )
         {
-            // Only the first call adds its handlers; later calls are ignored.
+            // Only the first call adds its handlers; later calls are ignored until a detach.
             if (!m_isFrameHandlerAttached)
             {
                 m_eOnFrame += fnOnFrame;
@@ -655,7 +657,7 @@ namespace dramevan
         public void DetachEventHandlers( AudioCapture.Media.MediaSource.tFnOnFrame fnOnFrame, AudioCapture.Media.MediaSource.tFnOnStatus fnOnstatus )
         {
             // Detaching is queued so that it happens in order after the work already pending.
-            GraphTask detatchTask = new GraphTask(() => { m_eOnFrame -= fnOnFrame; m_eOnStatus -= fnOnstatus; NextTask(); } );
+            GraphTask detatchTask = new GraphTask(() => { m_eOnFrame -= fnOnFrame; m_eOnStatus -= fnOnstatus; m_isFrameHandlerAttached = false; NextTask(); } );
             EnqueueTask(detatchTask);
         }
 
@@ -676,9 +678,7 @@ namespace dramevan
         //------------
         private void OnStatus( bool error, uint code, string message )
         {
-            // Locks on m_message while replacing it, so readers can end up locking a different
-            // string object than this writer.
-            lock (m_message)
+            lock (m_statusLock)
             {
                 m_error = error;
                 m_message = message;
