@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using System.Reflection;
 using System.Threading;
 namespace dramevan
 {
@@ -202,7 +201,7 @@ namespace dramevan
                     if (ffmpegOutput != null)
                         Trace.WriteLine(String.Format("Conversion to mp3 : Output from ffmpeg.exe ({0})", ffmpegOutput));
                     ffmpegProcess.WaitForExit();
-                    Trace.WriteLine(String.Format("Export : Mp3 conversion process completed"));
+                    Trace.WriteLine("Export : Mp3 conversion process completed");
                 }
                 catch ( Exception e )
                 {
@@ -354,7 +353,7 @@ namespace dramevan
 
             try
             {
-                (m_source as AudioCapture.Core.Base).Dispose();
+                m_source.Dispose();
             }
             catch (Exception e)
             {
@@ -473,21 +472,10 @@ namespace dramevan
         //------------
         public void setRecording( bool start, Guid sessionGuid, string pathAndFile, FnRecording cbComplete )
         {
-            // Both start with null, so the null checks below always create a new task.
-            GraphTask startTask = null, stopTask = null;
-            if (start) {
-                if (null == startTask)
-                    startTask = new GraphTask( () => _StartRecording( pathAndFile, cbComplete ) );
-
-                EnqueueTask( startTask );
-            }
+            if (start)
+                EnqueueTask( new GraphTask( () => _StartRecording( pathAndFile, cbComplete ) ) );
             else
-            {
-                if (null == stopTask)
-                    stopTask = new GraphTask( () => _StopRecording( cbComplete ) );
-
-                EnqueueTask( stopTask );
-            }
+                EnqueueTask( new GraphTask( () => _StopRecording( cbComplete ) ) );
         }
 
         //------------
@@ -723,8 +711,7 @@ namespace dramevan
         {
             if (null == m_source)
                 return -1;
-            int counter = m_source.getFrameCount();
-            return counter;
+            return m_source.getFrameCount();
         }
 
         public int GetOnFrameSubscriberCount()
