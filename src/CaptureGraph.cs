@@ -395,8 +395,8 @@ namespace dramevan
                      
             GraphTask task = new GraphTask( () =>
                 {
-                    bool fSucceded = DoShutdown( closeGraphComplete );
-                    if (fSucceded)
+                    bool fSucceeded = DoShutdown( closeGraphComplete );
+                    if (fSucceeded)
                         return;
 
                     // When Close failed or there was no source the completion runs inline, with a
@@ -645,8 +645,8 @@ namespace dramevan
         public void DetachEventHandlers( AudioCapture.Media.MediaSource.tFnOnFrame fnOnFrame, AudioCapture.Media.MediaSource.tFnOnStatus fnOnstatus )
         {
             // Detaching is queued so that it happens in order after the work already pending.
-            GraphTask detatchTask = new GraphTask(() => { m_eOnFrame -= fnOnFrame; m_eOnStatus -= fnOnstatus; m_isFrameHandlerAttached = false; NextTask(); } );
-            EnqueueTask(detatchTask);
+            GraphTask detachTask = new GraphTask(() => { m_eOnFrame -= fnOnFrame; m_eOnStatus -= fnOnstatus; m_isFrameHandlerAttached = false; NextTask(); } );
+            EnqueueTask(detachTask);
         }
 
         #endregion
